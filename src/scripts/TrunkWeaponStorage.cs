@@ -1028,6 +1028,7 @@ namespace TrunkWeaponStorage
                 else
                 {
                     // Retrieving - show normal confirm
+                    selectedIndex = 0;
                     currentMenuState = MenuState.LoadoutConfirm;
                 }
             }
