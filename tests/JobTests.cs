@@ -189,7 +189,12 @@ namespace TrunkWeaponStorage.Tests
             PlayerPed.Weapons.Give(WeaponHash.Knife, 0, false, true);
             PlayerPed.Weapons.Give(WeaponHash.Pistol, 120, true, true);
             Start();
-            Type(Keys.T, Keys.Y, Keys.Down, Keys.Y, Keys.Y);
+            // Backing out of Loadout 30, by N or Escape, lands on Custom Loadouts, which opens again
+            Type(Keys.T, Keys.Y, Keys.Down, Keys.Y, Keys.Up, Keys.N);
+            Assert.True(Drawn("> Custom Loadouts"));
+            Type(Keys.Y, Keys.Up, Keys.Escape);
+            Assert.True(Drawn("> Custom Loadouts"));
+            Type(Keys.Y, Keys.Y);
             Assert.True(Drawn("Store All Weapons?"));
             Type(Keys.Y);
 
@@ -216,13 +221,17 @@ namespace TrunkWeaponStorage.Tests
             manifest.Loadouts.Add(new WeaponLoadout { LoadoutNumber = 30 });
             manifest.Loadouts[0].Weapons.Add(Stored(WeaponHash.Knife, 0));
             manifest.Loadouts[0].Weapons.Add(Stored(WeaponHash.Pistol, 100));
+            manifest.Loadouts[0].Weapons.Add(Stored(WeaponHash.PetrolCan, 4500));
             Seed(manifest);
-            Type(Keys.T, Keys.Y, Keys.Y, Keys.Up, Keys.Y);
+            Type(Keys.T, Keys.Y, Keys.Y, Keys.Up, Keys.N);
+            Assert.True(Drawn("> Custom Loadouts"));
+            Type(Keys.Y, Keys.Up, Keys.Y);
             Assert.True(Drawn("Pistol | 100 rounds"));
+            Assert.Contains("Jerry Can", Host.DrawnLines);
             Type(Keys.Y);
 
             Assert.Equal(100, PlayerPed.Weapons[WeaponHash.Pistol].Ammo);
-            Assert.True(Posted("Retrieved 1 weapons (~y~1 skipped"));
+            Assert.True(Posted("Retrieved 2 weapons (~y~1 skipped"));
             Assert.Null(Manifest());
         }
 

@@ -987,6 +987,8 @@ namespace TrunkWeaponStorage
             if (Game.IsControlJustPressed(Control.FrontendPause) || IsKeyJustPressed(menuBackKey))
             {
                 currentMenuState = MenuState.CategoryMenu;
+                // Custom Loadouts is the second store option
+                selectedIndex = isStoreMode ? 1 : GetCategoryIndex(WeaponCategory.CustomLoadouts);
                 lastInputTime = DateTime.Now;
                 return;
             }
@@ -1035,6 +1037,7 @@ namespace TrunkWeaponStorage
             else if (Game.IsControlJustPressed(menuCancelControl) || IsKeyJustPressed(menuCancelKey))
             {
                 currentMenuState = MenuState.CategoryMenu;
+                selectedIndex = isStoreMode ? 1 : GetCategoryIndex(WeaponCategory.CustomLoadouts);
                 lastInputTime = DateTime.Now;
             }
         }
@@ -1072,7 +1075,7 @@ namespace TrunkWeaponStorage
                     {
                         StoredWeapon storedWeapon = loadout.Weapons[i];
                         string weaponName = GetWeaponDisplayName(storedWeapon.WeaponHash);
-                        if (weaponName.Equals("Petrol Can", StringComparison.OrdinalIgnoreCase))
+                        if (weaponName.Equals("Petrolcan", StringComparison.OrdinalIgnoreCase))
                             weaponName = "Jerry Can";
                         
                         // Skip ammo display for Stun Gun, Jerry Can and melee weapons
