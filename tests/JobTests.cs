@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -12,8 +13,19 @@ namespace TrunkWeaponStorage.Tests
         [Fact]
         public void FirstStartWritesTheDefaultIniAndTwsFolder_AndAChangedSettingIsObeyed()
         {
-            Park();
-            Start(null);
+            // The INI's dotted values read the same on a comma-decimal system
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Park();
+                Start(null);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.True(Drawn(TrunkPrompt));
             Assert.Contains("InteractionKey=T", File.ReadAllText(@"scripts\TrunkWeaponStorage.ini"));
             Assert.True(Directory.Exists(@"scripts\TWS"));
             Assert.False(File.Exists(@"scripts\TrunkWeaponStorage.log"));
@@ -117,7 +129,12 @@ namespace TrunkWeaponStorage.Tests
             pistol.Tint = WeaponTint.Gold;
             pistol.Components[WeaponComponentHash.AtPiFlsh].Active = true;
             Start();
-            Type(Keys.T, Keys.Y, Keys.Y);
+            // Y held past the input delay counts once: it opens the store options and stores nothing
+            Type(Keys.T);
+            Host.Hold(Keys.Y, 300);
+            Host.Run(200);
+            Assert.True(PlayerPed.Weapons.HasWeapon(WeaponHash.Pistol));
+            Type(Keys.Y);
 
             StoredWeapon stored = Assert.Single(Manifest().StoredWeapons);
             Assert.Equal("Pistol", stored.WeaponHash);
@@ -173,12 +190,14 @@ namespace TrunkWeaponStorage.Tests
             Park();
             PlayerPed.Weapons.Give(WeaponHash.Pistol, 50, false, true);
             Start();
-            Seed(Trunk(Plate, Stored(WeaponHash.Pistol, 9999), Stored(WeaponHash.Pistol, 500, true)));
-            Type(Keys.T, Keys.Y, Keys.Up, Keys.Y, Keys.Y, Keys.Y);
+            // The pistol itself was taken out: its refill slot is listed with what it holds
+            Seed(Trunk(Plate, Stored(WeaponHash.Pistol, 500, true)));
+            Type(Keys.T, Keys.Y, Keys.Up, Keys.Y, Keys.Y);
+            Assert.True(Drawn("> Pistol (500 available)"));
+            Type(Keys.Y);
 
             Assert.Equal(250, PlayerPed.Weapons[WeaponHash.Pistol].Ammo);
             Assert.Equal(300, Saved(WeaponHash.Pistol, true).Ammo);
-            Assert.Equal(9999, Saved(WeaponHash.Pistol).Ammo);
             Assert.True(Posted("Retrieved 200 rounds"));
         }
 
@@ -212,7 +231,7 @@ namespace TrunkWeaponStorage.Tests
         }
 
         [Fact]
-        public void RetrievingALoadoutSkipsWeaponsAlreadyHeld_AndDeletesIt()
+        public void RetrievingALoadoutSkipsWeaponsAlreadyHeld_KeepingThem_AndDeletesItOnceEmpty()
         {
             Park();
             PlayerPed.Weapons.Give(WeaponHash.Knife, 0, false, true);
@@ -232,6 +251,11 @@ namespace TrunkWeaponStorage.Tests
 
             Assert.Equal(100, PlayerPed.Weapons[WeaponHash.Pistol].Ammo);
             Assert.True(Posted("Retrieved 2 weapons (~y~1 skipped"));
+            Assert.Equal(new[] { "Knife" }, Assert.Single(Manifest().Loadouts).Weapons.Select(w => w.WeaponHash));
+
+            PlayerPed.Weapons.Remove(PlayerPed.Weapons[WeaponHash.Knife]);
+            Type(Keys.T, Keys.Y, Keys.Y, Keys.Up, Keys.Y, Keys.Y);
+            Assert.True(PlayerPed.Weapons.HasWeapon(WeaponHash.Knife));
             Assert.Null(Manifest());
         }
 

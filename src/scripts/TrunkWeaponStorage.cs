@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -112,6 +113,7 @@ namespace TrunkWeaponStorage
         private bool isStoreMode = false;
         private DateTime lastCheckTime = DateTime.Now;
         private DateTime lastInputTime = DateTime.Now;
+        private HashSet<Keys> heldKeys = new HashSet<Keys>();
         
         // Fuel mod compatibility tracking
         private bool isFuelingSuppressed = false;
@@ -145,6 +147,9 @@ namespace TrunkWeaponStorage
         {
             try
             {
+                // A released key can count as just pressed again
+                heldKeys.RemoveWhere(key => !Game.IsKeyPressed(key));
+
                 // Disable conflicting controls when menu is open
                 if (currentMenuState != MenuState.None)
                 {
@@ -623,7 +628,7 @@ namespace TrunkWeaponStorage
 
         private void InitiateWeaponList(WeaponCategory category, bool isAmmoMode)
         {
-            List<StoredWeapon> filteredWeapons = FilterWeaponsByCategory(fullManifest, category);
+            List<StoredWeapon> filteredWeapons = FilterWeaponsByCategory(fullManifest, category, isAmmoMode);
             
             if (isAmmoMode)
             {
@@ -1291,6 +1296,7 @@ namespace TrunkWeaponStorage
                 
                 int weaponsGiven = 0;
                 int weaponsSkipped = 0;
+                List<StoredWeapon> skippedWeapons = new List<StoredWeapon>();
                 
                 foreach (StoredWeapon storedWeapon in loadout.Weapons)
                 {
@@ -1301,6 +1307,7 @@ namespace TrunkWeaponStorage
                     if (player.Weapons.HasWeapon(weaponHash))
                     {
                         weaponsSkipped++;
+                        skippedWeapons.Add(storedWeapon);
                         continue;
                     }
                     
@@ -1328,8 +1335,10 @@ namespace TrunkWeaponStorage
                     weaponsGiven++;
                 }
                 
-                // Delete loadout from manifest after retrieval
-                storageManifest.Loadouts.Remove(loadout);
+                // Skipped weapons stay in the loadout; delete it once none are left
+                loadout.Weapons = skippedWeapons;
+                if (skippedWeapons.Count == 0)
+                    storageManifest.Loadouts.Remove(loadout);
                 SaveManifest(storageManifest);
                 
                 GTA.UI.Screen.FadeIn(fadeInTime);
@@ -2073,8 +2082,8 @@ namespace TrunkWeaponStorage
             return groupHash == GROUP_THROWN;
         }
 
-        // Category to weapon group mapping - excludes refill slots
-        private List<StoredWeapon> FilterWeaponsByCategory(List<StoredWeapon> weapons, WeaponCategory category)
+        // Category to weapon group mapping - main slots, or refill slots when asked
+        private List<StoredWeapon> FilterWeaponsByCategory(List<StoredWeapon> weapons, WeaponCategory category, bool refillSlots = false)
         {
             uint targetGroup = 0;
             
@@ -2087,7 +2096,7 @@ namespace TrunkWeaponStorage
                     return weapons.Where(w => 
                         w.WeaponGroupHash == GROUP_THROWN && 
                         w.WeaponHash != WeaponHash.PetrolCan.ToString() && 
-                        !w.IsRefillSlot).ToList();
+                        w.IsRefillSlot == refillSlots).ToList();
                 case WeaponCategory.Pistol:
                     targetGroup = GROUP_HANDGUN;
                     break;
@@ -2112,10 +2121,10 @@ namespace TrunkWeaponStorage
                 case WeaponCategory.PetrolCan:
                     return weapons.Where(w => 
                         w.WeaponHash == WeaponHash.PetrolCan.ToString() && 
-                        !w.IsRefillSlot).ToList();
+                        w.IsRefillSlot == refillSlots).ToList();
             }
             
-            return weapons.Where(w => w.WeaponGroupHash == targetGroup && !w.IsRefillSlot).ToList();
+            return weapons.Where(w => w.WeaponGroupHash == targetGroup && w.IsRefillSlot == refillSlots).ToList();
         }
 
         private string GetCategoryDisplayName(WeaponCategory category)
@@ -2383,7 +2392,8 @@ namespace TrunkWeaponStorage
 
         private bool IsKeyJustPressed(Keys key)
         {
-            return Game.IsKeyPressed(key);
+            // True only once per press: a held key stays in heldKeys until it is released
+            return Game.IsKeyPressed(key) && heldKeys.Add(key);
         }
 
         private void SuppressPhone()
@@ -2460,10 +2470,10 @@ namespace TrunkWeaponStorage
                         case "MenuCancelControl": Enum.TryParse(value, out menuCancelControl); break;
 
                         // Display settings
-                        case "InteractionDistance": float.TryParse(value, out interactionDistance); break;
-                        case "FacingAngleThreshold": float.TryParse(value, out facingAngleThreshold); break;
-                        case "MenuTextScale": float.TryParse(value, out menuTextScale); break;
-                        case "PromptTextScale": float.TryParse(value, out promptTextScale); break;
+                        case "InteractionDistance": float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out interactionDistance); break;
+                        case "FacingAngleThreshold": float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out facingAngleThreshold); break;
+                        case "MenuTextScale": float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out menuTextScale); break;
+                        case "PromptTextScale": float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out promptTextScale); break;
                     }
                 }
             }

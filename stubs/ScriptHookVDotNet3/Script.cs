@@ -82,11 +82,11 @@ namespace GTA
             Game.Player = new Player(new Ped());
         }
 
-        // One frame with the key held: KeyDown, then Tick
-        public static void Hold(Keys key)
+        // Frames with the key held for that long, at least one: KeyDown, then Tick
+        public static void Hold(Keys key, int milliseconds = 0)
         {
             heldKey = key;
-            RunFrame();
+            Run(milliseconds);
             heldKey = Keys.None;
         }
 
