@@ -262,7 +262,7 @@ namespace TrunkWeaponStorage
                         Ped player = Game.Player.Character;
                         Weapon currentWeapon = player.Weapons.Current;
                         
-                        if (currentWeapon != null && (WeaponHash)currentWeapon.Hash == WeaponHash.PetrolCan)
+                        if (currentWeapon != null && currentWeapon.Hash == WeaponHash.PetrolCan)
                         {
                             shouldCheckForFuel = true;
                         }
@@ -396,7 +396,7 @@ namespace TrunkWeaponStorage
         {
             Ped player = Game.Player.Character;
             Weapon currentWeapon = player.Weapons.Current;
-            bool isUnarmed = (currentWeapon == null || (WeaponHash)currentWeapon.Hash == WeaponHash.Unarmed);
+            bool isUnarmed = (currentWeapon == null || currentWeapon.Hash == WeaponHash.Unarmed);
 
             string prompt = isUnarmed ? "Retrieve Weapon/Ammo?" : "Store Weapon/Ammo?";
             string confirmButton = GetControllerButtonName(menuConfirmControl);
@@ -419,7 +419,7 @@ namespace TrunkWeaponStorage
             {
                 Ped player = Game.Player.Character;
                 Weapon currentWeapon = player.Weapons.Current;
-                bool isArmed = (currentWeapon != null && (WeaponHash)currentWeapon.Hash != WeaponHash.Unarmed);
+                bool isArmed = (currentWeapon != null && currentWeapon.Hash != WeaponHash.Unarmed);
 
                 if (isArmed)
                 {
@@ -840,10 +840,10 @@ namespace TrunkWeaponStorage
                     {
                         try
                         {
-                            Hash ammoTypeHash = Function.Call<Hash>(Hash.GET_PED_AMMO_TYPE_FROM_WEAPON, (Entity)player, (uint)weaponHash);
-                            int playerAmmo = Function.Call<int>(Hash.GET_PED_AMMO_BY_TYPE, (Entity)player, (Enum)ammoTypeHash);
+                            Hash ammoTypeHash = Function.Call<Hash>(Hash.GET_PED_AMMO_TYPE_FROM_WEAPON, player, (uint)weaponHash);
+                            int playerAmmo = Function.Call<int>(Hash.GET_PED_AMMO_BY_TYPE, player, ammoTypeHash);
                             OutputArgument maxAmmoArg = new OutputArgument();
-                            bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO_BY_TYPE, (Entity)player, (Enum)ammoTypeHash, maxAmmoArg);
+                            bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO_BY_TYPE, player, ammoTypeHash, maxAmmoArg);
                             int maxAmmo = gotMaxAmmo ? maxAmmoArg.GetResult<int>() : 0;
                             
                             DrawText(0.5f, yPos + 0.04f, 0.35f, 0, 150, 200, 255, $"You have: {playerAmmo}/{maxAmmo}");
@@ -1209,10 +1209,10 @@ namespace TrunkWeaponStorage
                 
                 foreach (GTA.Weapon gameWeapon in playerWeapons)
                 {
-                    if ((WeaponHash)gameWeapon.Hash == WeaponHash.Unarmed) continue;
+                    if (gameWeapon.Hash == WeaponHash.Unarmed) continue;
                     // Skip Parachute
-                    if ((WeaponHash)gameWeapon.Hash == WeaponHash.Parachute) continue;
-                    if ((WeaponHash)gameWeapon.Hash == (WeaponHash)966099553) continue;
+                    if (gameWeapon.Hash == WeaponHash.Parachute) continue;
+                    if (gameWeapon.Hash == (WeaponHash)966099553) continue;
                     
                     StoredWeapon storedWeapon = new StoredWeapon
                     {
@@ -1246,7 +1246,7 @@ namespace TrunkWeaponStorage
                 
                 player.Weapons.RemoveAll();
                 
-                string currentPlateNumber = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, (Entity)currentVehicle).Trim();
+                string currentPlateNumber = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, currentVehicle).Trim();
                 WeaponManifest storageManifest = LoadManifest(currentPlateNumber);
                 
                 var loadout = storageManifest.Loadouts.FirstOrDefault(l => l.LoadoutNumber == selectedLoadoutNumber);
@@ -1277,7 +1277,7 @@ namespace TrunkWeaponStorage
         {
             try
             {
-                string currentPlateNumber = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, (Entity)currentVehicle).Trim();
+                string currentPlateNumber = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, currentVehicle).Trim();
                 WeaponManifest storageManifest = LoadManifest(currentPlateNumber);
                 
                 var loadout = storageManifest.Loadouts.FirstOrDefault(l => l.LoadoutNumber == selectedLoadoutNumber);
@@ -1373,7 +1373,7 @@ namespace TrunkWeaponStorage
                 Ped player = Game.Player.Character;
                 Weapon currentWeapon = player.Weapons.Current;
                 
-                if (currentWeapon == null || (WeaponHash)currentWeapon.Hash == WeaponHash.Unarmed)
+                if (currentWeapon == null || currentWeapon.Hash == WeaponHash.Unarmed)
                 {
                     GTA.UI.Notification.PostTicker("~r~No weapon equipped", false, true);
                     currentMenuState = MenuState.MainPrompt;
@@ -1386,8 +1386,8 @@ namespace TrunkWeaponStorage
                 uint weaponGroupHash = GetWeaponGroupHash(currentWeapon.Hash);
                 bool isMelee = IsMeleeWeapon(weaponGroupHash);
                 bool isThrowable = IsThrowableWeapon(weaponGroupHash);
-                bool isStunGun = (WeaponHash)currentWeapon.Hash == WeaponHash.StunGun;
-                bool isJerryCan = (WeaponHash)currentWeapon.Hash == WeaponHash.PetrolCan;
+                bool isStunGun = currentWeapon.Hash == WeaponHash.StunGun;
+                bool isJerryCan = currentWeapon.Hash == WeaponHash.PetrolCan;
                 int ammoToAdd = currentWeapon.Ammo;
                 
                 var weaponEntry = manifest.StoredWeapons.FirstOrDefault(w => 
@@ -1665,7 +1665,7 @@ namespace TrunkWeaponStorage
                     try
                     {
                         OutputArgument maxAmmoArg = new OutputArgument();
-                        bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO, (Entity)player, (uint)weaponHash, maxAmmoArg);
+                        bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO, player, (uint)weaponHash, maxAmmoArg);
                         int playerCarryLimit = gotMaxAmmo ? maxAmmoArg.GetResult<int>() : 1000;
                         ammoToGive = Math.Min(storedWeapon.Ammo, playerCarryLimit);
                     }
@@ -1765,7 +1765,7 @@ namespace TrunkWeaponStorage
                 try
                 {
                     OutputArgument maxAmmoArg = new OutputArgument();
-                    bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO, (Entity)player, (uint)WeaponHash.PetrolCan, maxAmmoArg);
+                    bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO, player, (uint)WeaponHash.PetrolCan, maxAmmoArg);
                     int playerCarryLimit = gotMaxAmmo ? maxAmmoArg.GetResult<int>() : 1000;
                     ammoToGive = Math.Min(jerryCanEntry.Ammo, playerCarryLimit);
                 }
@@ -1848,11 +1848,11 @@ namespace TrunkWeaponStorage
                     return;
                 }
 
-                Hash ammoTypeHash = Function.Call<Hash>(Hash.GET_PED_AMMO_TYPE_FROM_WEAPON, (Entity)player, (uint)weaponHash);
-                int currentAmmo = Function.Call<int>(Hash.GET_PED_AMMO_BY_TYPE, (Entity)player, (Enum)ammoTypeHash);
+                Hash ammoTypeHash = Function.Call<Hash>(Hash.GET_PED_AMMO_TYPE_FROM_WEAPON, player, (uint)weaponHash);
+                int currentAmmo = Function.Call<int>(Hash.GET_PED_AMMO_BY_TYPE, player, ammoTypeHash);
                 
                 OutputArgument maxAmmoArg = new OutputArgument();
-                bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO_BY_TYPE, (Entity)player, (Enum)ammoTypeHash, maxAmmoArg);
+                bool gotMaxAmmo = Function.Call<bool>(Hash.GET_MAX_AMMO_BY_TYPE, player, ammoTypeHash, maxAmmoArg);
                 
                 if (!gotMaxAmmo || maxAmmoArg.GetResult<int>() <= 0)
                 {
@@ -1876,7 +1876,7 @@ namespace TrunkWeaponStorage
                 GTA.UI.Screen.FadeOut(fadeOutTime);
                 Wait(fadeOutTime);
 
-                Function.Call(Hash.ADD_AMMO_TO_PED, (Entity)player, (uint)weaponHash, ammoToGive);
+                Function.Call(Hash.ADD_AMMO_TO_PED, player, (uint)weaponHash, ammoToGive);
 
                 manifest.StoredWeapons[manifestIndex].Ammo -= ammoToGive;
 
