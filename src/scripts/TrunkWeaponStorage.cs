@@ -528,8 +528,6 @@ namespace TrunkWeaponStorage
                 yPos += 0.05f;
             }
 
-            string upButton = GetControllerButtonName(menuUpControl);
-            string downButton = GetControllerButtonName(menuDownControl);
             string confirmButton = GetControllerButtonName(menuConfirmControl);
             string cancelButton = GetControllerButtonName(menuCancelControl);
             
@@ -683,8 +681,6 @@ namespace TrunkWeaponStorage
 
             DrawText(0.5f, yPos + 0.05f, 0.4f, 0, 150, 150, 150, $"[{selectedIndex + 1}/{totalItems}]");
 
-            string upButton = GetControllerButtonName(menuUpControl);
-            string downButton = GetControllerButtonName(menuDownControl);
             string confirmButton = GetControllerButtonName(menuConfirmControl);
             string cancelButton = GetControllerButtonName(menuCancelControl);
             
@@ -761,8 +757,6 @@ namespace TrunkWeaponStorage
                 yPos += 0.05f;
             }
 
-            string upButton = GetControllerButtonName(menuUpControl);
-            string downButton = GetControllerButtonName(menuDownControl);
             string confirmButton = GetControllerButtonName(menuConfirmControl);
             string cancelButton = GetControllerButtonName(menuCancelControl);
             
@@ -872,8 +866,6 @@ namespace TrunkWeaponStorage
 
             DrawText(0.5f, yPos + 0.05f, 0.4f, 0, 150, 150, 150, $"[{selectedIndex + 1}/{totalItems}]");
 
-            string upButton = GetControllerButtonName(menuUpControl);
-            string downButton = GetControllerButtonName(menuDownControl);
             string confirmButton = GetControllerButtonName(menuConfirmControl);
             string cancelButton = GetControllerButtonName(menuCancelControl);
             
@@ -976,8 +968,6 @@ namespace TrunkWeaponStorage
             int totalPages = 2;
             DrawText(0.5f, 0.85f, 0.45f, 0, 200, 200, 200, $"Page {currentPage + 1}/{totalPages}");
 
-            string upButton = GetControllerButtonName(menuUpControl);
-            string downButton = GetControllerButtonName(menuDownControl);
             string confirmButton = GetControllerButtonName(menuConfirmControl);
             string cancelButton = GetControllerButtonName(menuCancelControl);
             
