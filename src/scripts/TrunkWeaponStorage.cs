@@ -93,9 +93,9 @@ namespace TrunkWeaponStorage
         private bool rvSleepSaveInstalled = false;
         private readonly List<VehicleHash> rvModels = new List<VehicleHash>
         {
-            (VehicleHash)1876516712,
-            unchecked((VehicleHash)(-120287622)),
-            unchecked((VehicleHash)(-1627077503))
+            VehicleHash.Camper,
+            VehicleHash.Journey,
+            VehicleHash.Journey2
         };
 
         private MenuState currentMenuState = MenuState.None;
