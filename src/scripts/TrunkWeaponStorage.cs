@@ -1531,12 +1531,12 @@ namespace TrunkWeaponStorage
                         manifest.StoredWeapons.Add(refillEntry);
                     }
                     
-                    int objectiveTotal = refillEntry.Ammo + overflow;
+                    int refillTotal = refillEntry.Ammo + overflow;
                     
-                    if (objectiveTotal > MAX_AMMO_STACK)
+                    if (refillTotal > MAX_AMMO_STACK)
                     {
                         refillEntry.Ammo = MAX_AMMO_STACK;
-                        int discarded = objectiveTotal - MAX_AMMO_STACK;
+                        int discarded = refillTotal - MAX_AMMO_STACK;
                         
                         player.Weapons.Remove(currentWeapon);
                         SaveManifest(manifest);
@@ -1549,7 +1549,7 @@ namespace TrunkWeaponStorage
                     }
                     else
                     {
-                        refillEntry.Ammo = objectiveTotal;
+                        refillEntry.Ammo = refillTotal;
                     }
                 }
                 else
