@@ -1460,8 +1460,7 @@ namespace TrunkWeaponStorage
                 
                 if (isThrowable)
                 {
-                    int maxCapacity = MAX_AMMO_STACK;
-                    int spaceAvailable = maxCapacity - weaponEntry.Ammo;
+                    int spaceAvailable = MAX_AMMO_STACK - weaponEntry.Ammo;
                     int ammoStored = Math.Min(ammoToAdd, spaceAvailable);
                     int ammoKept = ammoToAdd - ammoStored;
                     
