@@ -1285,7 +1285,6 @@ namespace TrunkWeaponStorage
                 Wait(fadeOutTime);
                 
                 int weaponsGiven = 0;
-                int weaponsSkipped = 0;
                 List<StoredWeapon> skippedWeapons = new List<StoredWeapon>();
                 
                 foreach (StoredWeapon storedWeapon in loadout.Weapons)
@@ -1296,7 +1295,6 @@ namespace TrunkWeaponStorage
                     
                     if (player.Weapons.HasWeapon(weaponHash))
                     {
-                        weaponsSkipped++;
                         skippedWeapons.Add(storedWeapon);
                         continue;
                     }
@@ -1334,11 +1332,11 @@ namespace TrunkWeaponStorage
                 GTA.UI.Screen.FadeIn(fadeInTime);
                 
                 string notificationText = $"~g~Retrieved {weaponsGiven} weapons";
-                if (weaponsSkipped > 0)
-                    notificationText += $" (~y~{weaponsSkipped} skipped~g~)";
+                if (skippedWeapons.Count > 0)
+                    notificationText += $" (~y~{skippedWeapons.Count} skipped~g~)";
                 
                 GTA.UI.Notification.PostTicker(notificationText, false, true);
-                LogDebug($"Retrieved loadout {selectedLoadoutNumber}: {weaponsGiven} given, {weaponsSkipped} skipped");
+                LogDebug($"Retrieved loadout {selectedLoadoutNumber}: {weaponsGiven} given, {skippedWeapons.Count} skipped");
                 
                 CloseInteraction();
             }
